@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace DorlaLia
+{
+    public partial class App : Application
+    {
+    }
+}
