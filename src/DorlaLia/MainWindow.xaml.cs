@@ -43,11 +43,6 @@ namespace DorlaLia
                     StatusTextBlock.Text = "Select the firmware that needs to be make";
                 }
             }
-            else
-            {
-                // Cancelling the dialog clears any earlier selection.
-                FirmwareFilePath = null;
-            }
         }
 
         private void EncryptingButton_Click(object sender, RoutedEventArgs e)
