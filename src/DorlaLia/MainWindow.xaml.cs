@@ -55,12 +55,16 @@ namespace DorlaLia
                 if (fileInfo != null && fileInfo.Exists)
                 {
                     // The work runs off the UI thread so the window stays responsive. All control
-                    // updates go through the Dispatcher.
+                    // updates go through the Dispatcher. The path is taken here, so an Open during the
+                    // work can't change which file it makes, and Make stays off until the work ends.
+                    string path = FirmwareFilePath;
+                    EncryptingButton.IsEnabled = false;
                     Task task = new Task(() =>
                     {
-                        Encrypting();
+                        Encrypting(path);
                     }
                     );
+                    task.ContinueWith(t => Dispatcher.Invoke(new Action(() => { EncryptingButton.IsEnabled = true; })));
                     task.Start();
 
 
@@ -76,12 +80,12 @@ namespace DorlaLia
                 MessageBox.Show("Please select the firmware to be make first.", "error", MessageBoxButton.OK, MessageBoxImage.Warning);
             }
         }
-        private void Encrypting()
+        private void Encrypting(string path)
         {
             FileStream fileStream;
             try
             {
-                fileStream = new FileStream(FirmwareFilePath, FileMode.Open);
+                fileStream = new FileStream(path, FileMode.Open);
             }
             catch
             {
@@ -135,18 +139,33 @@ namespace DorlaLia
             fileStream.Seek(0, SeekOrigin.Begin);
             fileStream.Write(file_context, 0, (int)fileStream.Length);
             fileStream.Close();
-            FileInfo fileInfo = new FileInfo(FirmwareFilePath);
+            FileInfo fileInfo = new FileInfo(path);
             Microsoft.VisualBasic.Devices.Computer computer = new Microsoft.VisualBasic.Devices.Computer();
-            // Only a file name is given, so the file keeps its folder.
-            computer.FileSystem.RenameFile(FirmwareFilePath, "Klipper for Talnevel.bin");
+            // Only a file name is given, so the file keeps its folder. It fails when a file of
+            // that name is already there; the made file then keeps its own name.
+            try
+            {
+                computer.FileSystem.RenameFile(path, "Klipper for Talnevel.bin");
+            }
+            catch
+            {
+                Dispatcher.Invoke(new Action(() =>
+                {
+                    StatusTextBlock.Text = "Fail (file rename failed, the original file has been overwritten)";
+                    if (FirmwareFilePath == path) FirmwareFilePath = null;
+                })
+                );
+                return;
+            }
             Dispatcher.Invoke(new Action(() =>
             {
                 PB.Value = 100;
                 StatusTextBlock.Text = "success (the original file has been overwritten)";
+                // The old path no longer exists after the rename, so Make needs a fresh Open,
+                // unless another file was opened meanwhile.
+                if (FirmwareFilePath == path) FirmwareFilePath = null;
             })
            );
-            // The old path no longer exists after the rename, so Make needs a fresh Open.
-            FirmwareFilePath = null;
         }
     }
 }
