@@ -1,11 +1,8 @@
 using System;
 using System.Threading.Tasks;
 using System.Windows;
-using System.Windows.Controls;
-using Microsoft;
 using System.IO;
 using Microsoft.Win32;
-using System.Security.Cryptography;
 
 namespace DorlaLia
 {
@@ -139,7 +136,6 @@ namespace DorlaLia
             fileStream.Seek(0, SeekOrigin.Begin);
             fileStream.Write(file_context, 0, (int)fileStream.Length);
             fileStream.Close();
-            FileInfo fileInfo = new FileInfo(path);
             Microsoft.VisualBasic.Devices.Computer computer = new Microsoft.VisualBasic.Devices.Computer();
             // Only a file name is given, so the file keeps its folder. It fails when a file of
             // that name is already there; the made file then keeps its own name.
