@@ -29,7 +29,7 @@ namespace DorlaLia
             if (openFileDialog.ShowDialog() == true)
             {
                 FirmwareFilePath = openFileDialog.FileName;
-                FileNameTextBloack.Text = FirmwareFilePath;
+                FileNameTextBlock.Text = FirmwareFilePath;
                 FileInfo fileInfo = new FileInfo(FirmwareFilePath);
                 if (fileInfo != null && fileInfo.Exists)
                 {
