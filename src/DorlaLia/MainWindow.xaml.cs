@@ -94,38 +94,38 @@ namespace DorlaLia
                 return;
             }
             fileStream.Seek(0, SeekOrigin.Begin);
-            byte[] file_context = new byte[fileStream.Length];
+            byte[] fileContent = new byte[fileStream.Length];
             uint count = 0;
-            int k = 0;
+            int shownPercent = 0;
             Dispatcher.Invoke(new Action(() =>
             {
                 StatusTextBlock.Text = "making...";
             })
             );
-            fileStream.Read(file_context, 0, (int)fileStream.Length);
+            fileStream.Read(fileContent, 0, (int)fileStream.Length);
             while (count < fileStream.Length)
             {
                 // 求反 移位运算 加数 求反 移位运算
-                file_context[count] = (byte)((~file_context[count]));
+                fileContent[count] = (byte)((~fileContent[count]));
                 // Both shifts act on the byte widened to int, and the cast keeps the low 8 bits,
                 // so this is an 8-bit rotate. Every step is reversible, so undoing them in reverse
                 // order restores the byte.
-                file_context[count] = (byte)((file_context[count] >> 5 | file_context[count] << 3));
+                fileContent[count] = (byte)((fileContent[count] >> 5 | fileContent[count] << 3));
                 // The cast wraps the sum modulo 256; for example, 200 + 85 = 285 is stored as 29.
-                file_context[count] = (byte)(file_context[count] + 85);
-                file_context[count] = (byte)((~file_context[count]));
-                file_context[count] = (byte)((file_context[count] << 3 | file_context[count] >> 5));
+                fileContent[count] = (byte)(fileContent[count] + 85);
+                fileContent[count] = (byte)((~fileContent[count]));
+                fileContent[count] = (byte)((fileContent[count] << 3 | fileContent[count] >> 5));
                 // The percentage comes from the byte index; count 50 of length 200 gives 25.
-                int j = (int)((count * 100) / fileStream.Length);
-                // The bar is updated only after progress moves more than one point past k, which
-                // keeps Dispatcher calls to about fifty. Invoke is synchronous, so k is already
-                // set before the next check.
-                if (j > k + 1)
+                int percent = (int)((count * 100) / fileStream.Length);
+                // The bar is updated only after progress moves more than one point past shownPercent,
+                // which keeps Dispatcher calls to about fifty. Invoke is synchronous, so shownPercent
+                // is already set before the next check.
+                if (percent > shownPercent + 1)
                 {
                     Dispatcher.Invoke(new Action(() =>
                     {
-                        PB.Value = j;
-                        k = j;
+                        PB.Value = percent;
+                        shownPercent = percent;
                     })
                     );
                 }
@@ -134,7 +134,7 @@ namespace DorlaLia
             // Reading moved the position to the end. Writing the same length from offset 0
             // overwrites the file without changing its size.
             fileStream.Seek(0, SeekOrigin.Begin);
-            fileStream.Write(file_context, 0, (int)fileStream.Length);
+            fileStream.Write(fileContent, 0, (int)fileStream.Length);
             fileStream.Close();
             Microsoft.VisualBasic.Devices.Computer computer = new Microsoft.VisualBasic.Devices.Computer();
             // Only a file name is given, so the file keeps its folder. It fails when a file of
