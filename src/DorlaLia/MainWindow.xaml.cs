@@ -106,15 +106,15 @@ namespace DorlaLia
             while (count < fileStream.Length)
             {
                 // 求反 移位运算 加数 求反 移位运算
-                fileContent[count] = (byte)((~fileContent[count]));
+                fileContent[count] = (byte)~fileContent[count];
                 // Both shifts act on the byte widened to int, and the cast keeps the low 8 bits,
                 // so this is an 8-bit rotate. Every step is reversible, so undoing them in reverse
                 // order restores the byte.
-                fileContent[count] = (byte)((fileContent[count] >> 5 | fileContent[count] << 3));
+                fileContent[count] = (byte)(fileContent[count] >> 5 | fileContent[count] << 3);
                 // The cast wraps the sum modulo 256; for example, 200 + 85 = 285 is stored as 29.
                 fileContent[count] = (byte)(fileContent[count] + 85);
-                fileContent[count] = (byte)((~fileContent[count]));
-                fileContent[count] = (byte)((fileContent[count] << 3 | fileContent[count] >> 5));
+                fileContent[count] = (byte)~fileContent[count];
+                fileContent[count] = (byte)(fileContent[count] << 3 | fileContent[count] >> 5);
                 // The percentage comes from the byte index; count 50 of length 200 gives 25.
                 int percent = (int)((count * 100) / fileStream.Length);
                 // The bar is updated only after progress moves more than one point past shownPercent,
