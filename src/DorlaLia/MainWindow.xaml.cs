@@ -117,9 +117,9 @@ namespace DorlaLia
                 fileContent[count] = (byte)(fileContent[count] << 3 | fileContent[count] >> 5);
                 // The percentage comes from the byte index; count 50 of length 200 gives 25.
                 int percent = (int)((count * 100) / fileStream.Length);
-                // The bar is updated only after progress moves more than one point past shownPercent,
-                // which keeps Dispatcher calls to about fifty. Invoke is synchronous, so shownPercent
-                // is already set before the next check.
+                // The bar is updated only after progress moves more than one point past shownPercent, which
+                // keeps Dispatcher calls to about fifty. Invoke is synchronous, so shownPercent is already
+                // set before the next check.
                 if (percent > shownPercent + 1)
                 {
                     Dispatcher.Invoke(new Action(() =>
